@@ -6,7 +6,6 @@ using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.PlottingServices;
 
 namespace TortaTo
 {
