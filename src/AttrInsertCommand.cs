@@ -176,12 +176,19 @@ namespace TortaTo
 
             ObjectId entId = Autodesk.AutoCAD.Internal.Utils.EntLast();
 
+            object attdia = acApp.GetSystemVariable("ATTDIA");
+            object attreq = acApp.GetSystemVariable("ATTREQ");
             acApp.SetSystemVariable("ATTDIA", 0);
             acApp.SetSystemVariable("ATTREQ", 0);
-            docCur.Editor.Command("_.-INSERT", blockName);
-
-            acApp.SetSystemVariable("ATTDIA", 1);
-            acApp.SetSystemVariable("ATTREQ", 1);
+            try
+            {
+                docCur.Editor.Command("_.-INSERT", blockName);
+            }
+            finally
+            {
+                acApp.SetSystemVariable("ATTDIA", attdia);
+                acApp.SetSystemVariable("ATTREQ", attreq);
+            }
         }
 
 

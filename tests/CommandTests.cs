@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace TortaTo.Tests
 {
@@ -83,10 +84,12 @@ namespace TortaTo.Tests
         {
             Entitled(() =>
             {
+                acApp.SetSystemVariable("ATTDIA", 0);
                 string output = Run("OSBLOCKINSERT\ndoor\nOSBLOCKINSERT\nGATE\nOSBLOCKINSERT\nWINDOW\n",
                     Edit("NUMBER", "12"), Edit("TYPE", "sash", false));
                 Assert.Contains("Block \"GATE\" not found.", output);
                 Assert.EndsWith("1 DOOR NUMBER=12 WIDTH=900\n2 WINDOW TYPE=casement\nCommand: ", output);
+                Assert.Equal(0, acApp.GetSystemVariable("ATTDIA"));
             });
         }
 
