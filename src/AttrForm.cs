@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -13,7 +12,6 @@ namespace TortaTo
     public class AttrForm : Form
     {
         private ObjectIdCollection ids;
-        private List<TextBox> boxes = new List<TextBox>();
 
         public AttrForm(BlockReference br) : this(new ObjectIdCollection { br.ObjectId }, br)
         {
@@ -30,9 +28,7 @@ namespace TortaTo
                 {
                     AttributeReference att = tr.GetObject(attId, OpenMode.ForRead) as AttributeReference;
                     Controls.Add(new Label { Text = att.Tag, Left = 12, Top = top + 3, Width = 100 });
-                    TextBox box = new TextBox { Name = att.Tag, Text = att.TextString, Tag = att.TextString, Left = 120, Top = top, Width = 200 };
-                    Controls.Add(box);
-                    boxes.Add(box);
+                    Controls.Add(new TextBox { Name = att.Tag, Text = att.TextString, Tag = att.TextString, Left = 120, Top = top, Width = 200 });
                     top += 28;
                 }
                 tr.Commit();
@@ -62,7 +58,7 @@ namespace TortaTo
                     foreach (ObjectId attId in blRef.AttributeCollection)
                     {
                         string tag = (tr.GetObject(attId, OpenMode.ForRead) as AttributeReference).Tag;
-                        TextBox box = boxes.Find(b => b.Name == tag);
+                        TextBox box = Controls[tag] as TextBox;
                         if (box != null && box.Text != (string)box.Tag)
                         {
                             (tr.GetObject(attId, OpenMode.ForWrite) as AttributeReference).TextString = box.Text;
