@@ -158,14 +158,14 @@ namespace TortaTo
         
         private static BlockReference InsertBlock(string blockName)
         {
-            Database docCur = acApp.DocumentManager.MdiActiveDocument.Database;
-            string blockPath = HostApplicationServices.Current.FindFile(blockName + ".dwg", docCur, FindFileHint.Default);
+            Database db = acApp.DocumentManager.MdiActiveDocument.Database;
+            string blockPath = HostApplicationServices.Current.FindFile(blockName + ".dwg", db, FindFileHint.Default);
 
             using (Database sourceDb = new Database(false, true))
             {
                 sourceDb.ReadDwgFile(blockPath, FileOpenMode.OpenForReadAndAllShare, true, "");
 
-                docCur.Insert(blockName, sourceDb, true);
+                db.Insert(blockName, sourceDb, true);
             }
             return null;
         }
