@@ -174,8 +174,6 @@ namespace TortaTo
         {
             Document docCur = acApp.DocumentManager.MdiActiveDocument;
 
-            ObjectId entId = Autodesk.AutoCAD.Internal.Utils.EntLast();
-
             object attdia = acApp.GetSystemVariable("ATTDIA");
             object attreq = acApp.GetSystemVariable("ATTREQ");
             acApp.SetSystemVariable("ATTDIA", 0);
