@@ -87,7 +87,7 @@ namespace TortaTo
                         PromptSelectionOptions pso = new PromptSelectionOptions();
                         pso.SingleOnly = false;
                         TypedValue[] tvs = new TypedValue[1];
-                        tvs.SetValue(new TypedValue(0, "INSERT"), 0);
+                        tvs.SetValue(new TypedValue((int)DxfCode.Start, "INSERT"), 0);
                         SelectionFilter filter = new SelectionFilter(tvs);
                         prompt = docCur.Editor.GetSelection(pso, filter);
                     }

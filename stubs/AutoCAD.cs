@@ -95,6 +95,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode { ForRead, ForWrite }
     public enum FileOpenMode { OpenForReadAndAllShare }
     public enum FindFileHint { Default }
+    public enum DxfCode { Start }
 
     public class HostApplicationServices
     {
